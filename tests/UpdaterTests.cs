@@ -52,11 +52,11 @@ namespace ZalneTia.Tests {
                 json = "{\"version\":\"" + Updater.AppVersion + "\",\"url\":\"p.exe\",\"sha256\":\"" + info.sha256 + "\"}";
                 Assert.False(Updater.IsNewer(await Updater.Check(site.Url)));
             }
-            info.url = "http://127.0.0.2/p.exe";
+            info.url = "http://localhost/p.exe";
             Assert.Null(Updater.DownloadUrl(info, "http://127.0.0.1"));
             info.url = "http://127.0.0.1/p.exe";
             Assert.Null(Updater.DownloadUrl(info, "https://127.0.0.1"));
-            info.url = "https://127.0.0.2/p.exe";
+            info.url = "https://localhost/p.exe";
             Assert.NotNull(Updater.DownloadUrl(info, "http://127.0.0.1"));
         }
 
