@@ -82,10 +82,12 @@ namespace ZalneTia {
             HttpWebResponse resp;
             try { resp = (HttpWebResponse)req.GetResponse(); }
             catch (WebException wex) {
-                var fail = wex.Response as HttpWebResponse;
-                // An error status from the site is passed through with its own status line and an
-                // empty body. No response at all gives 502.
-                Reply(net, fail != null ? ((int)fail.StatusCode) + " " + fail.StatusDescription : "502 Bad Gateway", null, 0);
+                // Disposing the error response frees its connection for later relays.
+                using (var fail = wex.Response as HttpWebResponse) {
+                    // An error status from the site is passed through with its own status line and
+                    // an empty body. No response at all gives 502.
+                    Reply(net, fail != null ? ((int)fail.StatusCode) + " " + fail.StatusDescription : "502 Bad Gateway", null, 0);
+                }
                 return;
             }
             using (resp) {

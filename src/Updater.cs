@@ -143,14 +143,16 @@ namespace ZalneTia {
                     if (stop.IsCancellationRequested) { throw new OperationCanceledException(stop); }
                     WebException we = ex as WebException;
                     HttpWebResponse r = we != null ? we.Response as HttpWebResponse : null;
-                    if (r != null && r.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable) {
+                    HttpStatusCode status = r != null ? r.StatusCode : 0;
+                    if (r != null) { r.Close(); }   // frees its connection for the next attempt
+                    if (status == HttpStatusCode.RequestedRangeNotSatisfiable) {
                         // The part we have is already the whole update (finished earlier but wasn't installed yet) - or it was corrupted somewhere along the way.
                         if (Verify(part, u.sha256)) { break; }
                         File.Delete(part);
                         continue;
                     }
                     if (ex is InvalidDataException) { try { File.Delete(part); } catch { } throw; }
-                    if (r != null && r.StatusCode == HttpStatusCode.NotFound) {
+                    if (status == HttpStatusCode.NotFound) {
                         // This version has been replaced since the list was read - tell the user instead of retrying a result that can never arrive.
                         throw new Exception("The update isn't on the site any more. Try again later.");
                     }
