@@ -30,32 +30,32 @@ namespace ZalneTia {
       TopMost = true; Icon = Updater.AppIcon(32);
       int pad = Ui.S(20), W = Ui.S(440);
       int inner = W - pad * 2, y = pad;
-      Func<string, Font, int, int> high = (t, f, width) =>
+      Func<string, Font, int, int> textHeight = (t, f, width) =>
         TextRenderer.MeasureText(t, f, new Size(width, 0), TextFormatFlags.WordBreak).Height;
-      Func<string, Font, Color, int, int, Label> L = (t, f, c, x, width) => {
-        var l = new Label { Text = t, Font = f, ForeColor = c, Bounds = new Rectangle(x, y, width, high(t, f, width)) };
+      Func<string, Font, Color, int, int, Label> addLabel = (t, f, c, x, width) => {
+        var l = new Label { Text = t, Font = f, ForeColor = c, Bounds = new Rectangle(x, y, width, textHeight(t, f, width)) };
         Controls.Add(l); return l;
       };
       int iconSize = Ui.S(52);
       Controls.Add(new PictureBox { Image = Updater.AppImage(), SizeMode = PictureBoxSizeMode.Zoom, Bounds = new Rectangle(pad, y, iconSize, iconSize) });
       int tx = pad + iconSize + Ui.S(14), tw = W - tx - pad;
-      var head = L("ZALNETIA Player " + u.version, new Font("Segoe UI Semibold", 13), Ui.Text, tx, tw);
+      var head = addLabel("ZALNETIA Player " + u.version, new Font("Segoe UI Semibold", 13), Ui.Text, tx, tw);
       y = head.Bottom + Ui.S(2);
-      var sub = L("A new version is ready. You have " + Updater.Current + (u.size > 0 ? " · " + Updater.Size(u.size) + " download" : "") + ".", Font, Ui.Muted, tx, tw);
+      var sub = addLabel("A new version is ready. You have " + Updater.Current + (u.size > 0 ? " · " + Updater.Size(u.size) + " download" : "") + ".", Font, Ui.Muted, tx, tw);
       // Layout continues below whichever is lower, the subtitle or the icon.
       y = Math.Max(sub.Bottom, pad + iconSize) + Ui.S(16);
 
       var what = u.notes.Where(n => !string.IsNullOrWhiteSpace(n)).Take(6).ToList();
       if (what.Count > 0) {
-        y = L("WHAT'S NEW", new Font("Segoe UI Semibold", 8), Ui.Gold, pad, inner).Bottom + Ui.S(4);
-        foreach (var n in what) y = L("•  " + n, Font, Ui.Text, pad, inner).Bottom + Ui.S(3);
+        y = addLabel("WHAT'S NEW", new Font("Segoe UI Semibold", 8), Ui.Gold, pad, inner).Bottom + Ui.S(4);
+        foreach (var n in what) y = addLabel("•  " + n, Font, Ui.Text, pad, inner).Bottom + Ui.S(3);
         y += Ui.S(10);
       }
       bar = new Bar { Bounds = new Rectangle(pad, y, inner, Ui.S(8)) };
       Controls.Add(bar); y += Ui.S(16);
-      var f9 = new Font("Segoe UI", 8.5f);
-      state = new Label { Text = "", ForeColor = Ui.Muted, Font = f9,
-        Bounds = new Rectangle(pad, y, inner, high("A\nB", f9, inner)) };
+      var stateFont = new Font("Segoe UI", 8.5f);
+      state = new Label { Text = "", ForeColor = Ui.Muted, Font = stateFont,
+        Bounds = new Rectangle(pad, y, inner, textHeight("A\nB", stateFont, inner)) };
       Controls.Add(state); y = state.Bottom + Ui.S(12);
 
       main = new Button { Text = "DOWNLOAD", Bounds = new Rectangle(pad, y, Ui.S(210), Ui.S(36)), FlatStyle = FlatStyle.Flat,
